@@ -562,6 +562,9 @@ namespace TWRThrottleMarker
         private void OnDestroy()
         {
             if (markerRect != null) Object.Destroy(markerRect.gameObject);
+            if (marker125Rect != null) Object.Destroy(marker125Rect.gameObject);
+            if (marker150Rect != null) Object.Destroy(marker150Rect.gameObject);
+            if (marker200Rect != null) Object.Destroy(marker200Rect.gameObject);
             if (panelRoot != null) Object.Destroy(panelRoot);
             GameEvents.onGUIApplicationLauncherReady.Remove(OnAppLauncherReady);
 
