@@ -14,12 +14,10 @@ public class KSPAddon : Attribute
     }
 
     public readonly Startup startup;
-    public readonly bool once;
 
     public KSPAddon(Startup startup, bool once)
     {
         this.startup = startup;
-        this.once = once;
     }
 }
 

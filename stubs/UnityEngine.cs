@@ -171,11 +171,7 @@ namespace UnityEngine
         public Vector2 sizeDelta, anchorMin, anchorMax, pivot, anchoredPosition, offsetMin, offsetMax;
     }
 
-    public class Behaviour : Component
-    {
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         private bool started;
 
@@ -200,7 +196,7 @@ namespace UnityEngine
         }
     }
 
-    public class Canvas : Behaviour
+    public class Canvas : Component
     {
         public float scaleFactor = 1f;
     }

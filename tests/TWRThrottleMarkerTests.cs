@@ -1,7 +1,6 @@
 // The mod's jobs (shared/JOBS.md), each run through the stand-in host as KSP joins the mod, then the rules they rest on.
 using System;
 using System.IO;
-using System.Linq;
 using KSP.UI.Screens;
 using KSP.UI.Screens.Flight;
 using UnityEngine;
