@@ -65,9 +65,10 @@ void PrintNeedles()
     RotationalGauge gauge = FlightScene.ThrottleGauge.gauge;
     foreach (string needle in new[] { "TWRMarkerNeedle_1_00", "TWRMarkerNeedle_1_25", "TWRMarkerNeedle_1_50", "TWRMarkerNeedle_2_00" })
     {
-        float angle = FlightScene.Find(needle).GetComponent<RectTransform>().localRotation.angle;
+        GameObject needleObject = FlightScene.Find(needle);
+        float angle = needleObject.GetComponent<RectTransform>().localRotation.angle;
         float throttle = (angle - gauge.minRot) / (gauge.maxRot - gauge.minRot);
         string at = throttle > 1f ? "red zone" : $"throttle {throttle:P1}";
-        Console.WriteLine(FlightScene.Find(needle).activeSelf ? $"  {needle}: shown, {angle:F1} degrees, {at}" : $"  {needle}: hidden");
+        Console.WriteLine(needleObject.activeSelf ? $"  {needle}: shown, {angle:F1} degrees, {at}" : $"  {needle}: hidden");
     }
 }

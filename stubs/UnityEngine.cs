@@ -16,7 +16,13 @@ namespace UnityEngine
 
         public static T FindObjectOfType<T>() where T : Object
         {
-            return live.Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<T>().FirstOrDefault();
+            return ActiveComponents<T>().FirstOrDefault();
+        }
+
+        /// <summary>The components of type T on the scene's active objects.</summary>
+        internal static IEnumerable<T> ActiveComponents<T>()
+        {
+            return live.Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<T>();
         }
 
         /// <summary>Clones the object with its components and children under the parent.</summary>
@@ -178,7 +184,7 @@ namespace UnityEngine
         /// <summary>One frame of the engine: Start on each behaviour's first frame, then Update, on active objects.</summary>
         internal static void RunFrame()
         {
-            foreach (MonoBehaviour b in live.Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<MonoBehaviour>().ToArray())
+            foreach (MonoBehaviour b in ActiveComponents<MonoBehaviour>().ToArray())
             {
                 if (!b.started)
                 {

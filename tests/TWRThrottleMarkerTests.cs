@@ -48,7 +48,9 @@ public class TWRThrottleMarkerTests
         FlightScene.RunFrames(10);
     }
 
-    private static float Angle(string needle) => FlightScene.Find(needle).GetComponent<RectTransform>().localRotation.angle;
+    private static Quaternion Rotation(string needle) => FlightScene.Find(needle).GetComponent<RectTransform>().localRotation;
+
+    private static float Angle(string needle) => Rotation(needle).angle;
 
     /// <summary>The throttle a needle stands for on the stand-in's linear gauge (90 degrees at 0 to -90 at 1).</summary>
     private static float Throttle(string needle) => (90f - Angle(needle)) / 180f;
@@ -96,7 +98,7 @@ public class TWRThrottleMarkerTests
         // 98.1 kN of weight against 196.2 kN of thrust: TWR 1.00 at half throttle.
         FlightScene.Enter(Vessel(10, Rocket(196.2f)));
         FlightScene.RunFrames(4, 0.03f);
-        Assert.Equal(default(Quaternion), FlightScene.Find(Needles[0]).GetComponent<RectTransform>().localRotation);
+        Assert.Equal(default(Quaternion), Rotation(Needles[0]));
 
         FlightScene.RunFrames(1, 0.03f);
         Assert.Equal(0.5f, Throttle(Needles[0]), 3);
@@ -258,7 +260,7 @@ public class TWRThrottleMarkerTests
     {
         Fly(null);
 
-        Assert.Equal(default(Quaternion), FlightScene.Find(Needles[0]).GetComponent<RectTransform>().localRotation);
+        Assert.Equal(default(Quaternion), Rotation(Needles[0]));
     }
 
     [Fact]
