@@ -73,13 +73,13 @@ namespace TWRThrottleMarker
         private Texture2D CreatePlaceholderIcon()
         {
             Texture2D tex = new Texture2D(38, 38, TextureFormat.RGBA32, false);
-            Color outer = new Color(0.2f, 0.6f, 0.2f, 1f);
-            Color inner = Color.white;
+            Color fillColor = new Color(0.2f, 0.6f, 0.2f, 1f);
+            Color borderColor = Color.white;
             for (int y = 0; y < 38; y++)
                 for (int x = 0; x < 38; x++)
                 {
                     bool isBorder = x < 2 || y < 2 || x >= 36 || y >= 36;
-                    tex.SetPixel(x, y, isBorder ? inner : outer);
+                    tex.SetPixel(x, y, isBorder ? borderColor : fillColor);
                 }
             tex.Apply();
             return tex;
