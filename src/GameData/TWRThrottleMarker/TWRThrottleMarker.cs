@@ -340,12 +340,12 @@ namespace TWRThrottleMarker
                     if (e.useEngineResponseTime)
                     {
                         // Isp and flow multipliers relative to their vacuum/static reference values.
-                        float ispAtFullThrottle = GetJetIsp(e, 1f, 1f, 0f);
-                        float ispFraction = GetJetIsp(e, (float)pressureAtm, (float)relDensity, (float)mach) / ispAtFullThrottle;
+                        float ispAtSeaLevelStatic = GetJetIsp(e, 1f, 1f, 0f);
+                        float ispFraction = GetJetIsp(e, (float)pressureAtm, (float)relDensity, (float)mach) / ispAtSeaLevelStatic;
                         if (float.IsNaN(ispFraction) || float.IsInfinity(ispFraction)) ispFraction = 1f;
 
-                        float flowModAtFullThrottle = GetJetFlowMod(e, 1f, 0f);
-                        float flowModFraction = GetJetFlowMod(e, (float)relDensity, (float)mach) / flowModAtFullThrottle;
+                        float flowModAtSeaLevelStatic = GetJetFlowMod(e, 1f, 0f);
+                        float flowModFraction = GetJetFlowMod(e, (float)relDensity, (float)mach) / flowModAtSeaLevelStatic;
                         if (float.IsNaN(flowModFraction) || float.IsInfinity(flowModFraction)) flowModFraction = 1f;
 
                         float propellantMet = e.propellantReqMet / 100f;
@@ -354,8 +354,8 @@ namespace TWRThrottleMarker
                     else
                     {
                         // Scale by the atmosphere curve relative to its vacuum value.
-                        float atmCurveAtFullThrottle = e.atmosphereCurve.Evaluate(0f);
-                        float atmCurveFraction = e.atmosphereCurve.Evaluate((float)pressureAtm) / atmCurveAtFullThrottle;
+                        float atmCurveInVacuum = e.atmosphereCurve.Evaluate(0f);
+                        float atmCurveFraction = e.atmosphereCurve.Evaluate((float)pressureAtm) / atmCurveInVacuum;
                         if (float.IsNaN(atmCurveFraction) || float.IsInfinity(atmCurveFraction)) atmCurveFraction = 1f;
 
                         thrust = e.maxThrust * atmCurveFraction * (e.thrustPercentage / 100d);
