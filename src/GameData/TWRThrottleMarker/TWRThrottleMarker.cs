@@ -396,8 +396,8 @@ namespace TWRThrottleMarker
 
             if (flowMod > e.flowMultCap)
             {
-                float v = flowMod - e.flowMultCap;
-                flowMod = e.flowMultCap + (v / (e.flowMultCapSharpness + (v / e.flowMultCap)));
+                float excess = flowMod - e.flowMultCap;
+                flowMod = e.flowMultCap + (excess / (e.flowMultCapSharpness + (excess / e.flowMultCap)));
             }
 
             if (flowMod < e.CLAMP && e.CLAMP < 1f) flowMod = e.CLAMP;
