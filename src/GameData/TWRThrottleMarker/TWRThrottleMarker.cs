@@ -531,11 +531,9 @@ namespace TWRThrottleMarker
             if (extraRotGauge != null) Object.Destroy(extraRotGauge);
 
             // Also strip any gauge components that live on child objects
-            ThrottleGauge[] childThrottleGauges = needleClone.GetComponentsInChildren<ThrottleGauge>();
-            foreach (ThrottleGauge g in childThrottleGauges) { Object.Destroy(g); }
+            foreach (ThrottleGauge g in needleClone.GetComponentsInChildren<ThrottleGauge>()) { Object.Destroy(g); }
 
-            RotationalGauge[] childRotGauges = needleClone.GetComponentsInChildren<RotationalGauge>();
-            foreach (RotationalGauge g in childRotGauges) { Object.Destroy(g); }
+            foreach (RotationalGauge g in needleClone.GetComponentsInChildren<RotationalGauge>()) { Object.Destroy(g); }
 
             RectTransform needleRect = needleClone.GetComponent<RectTransform>();
 
@@ -548,9 +546,7 @@ namespace TWRThrottleMarker
             }
             else
             {
-                Graphic[] graphics = needleClone.GetComponentsInChildren<Graphic>();
-
-                foreach (Graphic g in graphics)
+                foreach (Graphic g in needleClone.GetComponentsInChildren<Graphic>())
                 {
                     g.color = color;
                 }
