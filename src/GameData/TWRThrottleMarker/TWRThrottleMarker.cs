@@ -313,7 +313,7 @@ namespace TWRThrottleMarker
             }
             // --------------------------------------------------------------------
 
-            CreateMarker();
+            CreateMarkers();
             CreatePanel();
         }
 
@@ -490,7 +490,7 @@ namespace TWRThrottleMarker
         /// added as siblings so they overlay the gauge with the same pivot and
         /// rotation logic.
         /// </summary>
-        private void CreateMarker()
+        private void CreateMarkers()
         {
             // Permanent green 1.00 needle.
             markerRect = CreateColoredMarkerNeedle(Color.green, "TWRMarkerNeedle_1_00", logComponents: true);
